@@ -472,6 +472,13 @@ namespace Teltetec
 
         TaskScheduler uiSyncContext;
 
+        public MainPage()
+        {
+            this.InitializeComponent();
+            RegisterSharedReverseCallbacks();
+            Loaded += MainPage_Loaded;
+        }
+
         private void RegisterSharedReverseCallbacks()
         {
             openToReadDelegate = OpenToReadFunc;
