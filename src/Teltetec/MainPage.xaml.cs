@@ -1293,13 +1293,13 @@ namespace Teltetec
         private static void GetLocalYMDStringFunc(IntPtr handle_tm, IntPtr buffer, int bufsize)
         {
             var tm = (DateTime)(FromCHandle(handle_tm).Target);
-            WriteOutputStr(System.DateTime.Now.ToShortDateString(), buffer, bufsize);
+            WriteOutputStr(tm.ToShortDateString(), buffer, bufsize);
         }
 
         private static void GetLocalHMStringFunc(IntPtr handle_tm, IntPtr buffer, int bufsize)
         {
             var tm = (DateTime)(FromCHandle(handle_tm).Target);
-            WriteOutputStr(System.DateTime.Now.ToShortTimeString(), buffer, bufsize);
+            WriteOutputStr(tm.ToShortTimeString(), buffer, bufsize);
         }
 
         private static void CopyTimeFunc(IntPtr handle_tm, ref IntPtr copy_tm)
@@ -2025,6 +2025,7 @@ namespace Teltetec
         private static void LogOutputFunc(IntPtr _str)
         {
             string raw = Marshal.PtrToStringAnsi(_str);
+            System.Diagnostics.Debug.WriteLine(raw);
         }
 
         private async void MainPage_Loaded(object sender, RoutedEventArgs e)
