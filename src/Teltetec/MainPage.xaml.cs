@@ -2040,11 +2040,47 @@ namespace Teltetec
             InitSpeech();
         }
 
-        private void ShowPhotoViewer(MainPage main_page,
+        private async void ShowPhotoViewer(MainPage main_page,
                                      IntPtr _strbuf, IntPtr _errbuf, int _bufsize, IntPtr _retstr,
                                      IntPtr _errhandle, IntPtr _eventhandle,
                                      string msg_content, string auxstr, string auxstr2)
         {
+            WriteOutputStr("", _errbuf, _bufsize);
+            try
+            {
+                StorageFile photo = await StorageFile.GetFileFromPathAsync(msg_content);
+                var bitmap = new Windows.UI.Xaml.Media.Imaging.BitmapImage();
+                using (IRandomAccessStream stream = await photo.OpenReadAsync())
+                {
+                    await bitmap.SetSourceAsync(stream);
+                }
+
+                ContentDialog viewer = new ContentDialog();
+                viewer.Title = auxstr;
+                viewer.Content = new Image() { Source = bitmap };
+                viewer.CloseButtonText = "Close";
+                await viewer.ShowAsync();
+            }
+            catch (FileNotFoundException e)
+            {
+                WriteOutputStr(e.ToString(), _errbuf, _bufsize);
+            }
+            catch (UnauthorizedAccessException e)
+            {
+                WriteOutputStr(e.ToString(), _errbuf, _bufsize);
+            }
+            catch (System.ArgumentException e)
+            {
+                WriteOutputStr(e.ToString(), _errbuf, _bufsize);
+            }
+            catch (COMException e)
+            {
+                WriteOutputStr(e.ToString(), _errbuf, _bufsize);
+            }
+            finally
+            {
+                ReportManagedResult(_errbuf, _bufsize, _eventhandle, _errhandle);
+            }
         }
 
         private void DisableTabs(MainPage main_page, int flags)
