@@ -47,7 +47,7 @@ namespace Teltetec.Tests
         }
 
         [Fact]
-        public void PostsAFileAndRetrievesTheResponse()
+        public async Task PostsAFileAndRetrievesTheResponse()
         {
             int port = FreePort();
             using var listener = new HttpListener();
@@ -80,7 +80,7 @@ namespace Teltetec.Tests
             Core.Callback<HttpCloseRequestDelegate>()(request);
 
             Assert.Equal("", Core.Text(errbuf));
-            Assert.Equal("POST /upload multipart/form-data; boundary=frontier Teltetec", served.Result);
+            Assert.Equal("POST /upload multipart/form-data; boundary=frontier Teltetec", await served.WaitAsync(TimeSpan.FromSeconds(10)));
             Assert.Equal("got --frontier--", File.ReadAllText(response));
             Assert.Equal(16, Marshal.ReadInt32(size));
             Assert.Equal("got --frontier--", Marshal.PtrToStringAnsi(native));
