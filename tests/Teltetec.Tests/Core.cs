@@ -49,5 +49,22 @@ namespace Teltetec.Tests
         {
             return Marshal.PtrToStringUni(buffer);
         }
+
+        // Slots for the ints that the page writes out, and their values.
+        public static IntPtr[] Ints(int count)
+        {
+            IntPtr[] slots = new IntPtr[count];
+            for (int i = 0; i < count; i++)
+            {
+                slots[i] = Marshal.AllocHGlobal(4);
+            }
+
+            return slots;
+        }
+
+        public static int[] Values(IntPtr[] slots)
+        {
+            return Array.ConvertAll(slots, slot => Marshal.ReadInt32(slot));
+        }
     }
 }

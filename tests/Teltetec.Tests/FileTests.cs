@@ -63,16 +63,11 @@ namespace Teltetec.Tests
         {
             File.WriteAllText(path, "x");
             File.SetLastWriteTime(path, new DateTime(2021, 7, 9, 13, 45, 0));
-            IntPtr[] parts = new IntPtr[5];
-            for (int i = 0; i < parts.Length; i++)
-            {
-                parts[i] = Marshal.AllocHGlobal(4);
-            }
-
+            IntPtr[] parts = Core.Ints(5);
             Core.Callback<GetFileModTimeDelegate>()(Core.Str(path), parts[0], parts[1], parts[2], parts[3], parts[4],
                                                     errbuf, Core.BufSize);
             Assert.Equal("", Core.Text(errbuf));
-            Assert.Equal(new[] { 2021, 7, 9, 13, 45 }, Array.ConvertAll(parts, p => Marshal.ReadInt32(p)));
+            Assert.Equal(new[] { 2021, 7, 9, 13, 45 }, Core.Values(parts));
         }
 
         [Fact]

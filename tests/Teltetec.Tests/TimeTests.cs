@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 using Xunit;
 using static Teltetec.MainPage;
 
@@ -9,14 +8,9 @@ namespace Teltetec.Tests
     {
         private static int[] Details(IntPtr time)
         {
-            IntPtr[] parts = new IntPtr[6];
-            for (int i = 0; i < parts.Length; i++)
-            {
-                parts[i] = Marshal.AllocHGlobal(4);
-            }
-
+            IntPtr[] parts = Core.Ints(6);
             Core.Callback<GetTimeDetailsDelegate>()(time, parts[0], parts[1], parts[2], parts[3], parts[4], parts[5]);
-            return Array.ConvertAll(parts, p => Marshal.ReadInt32(p));
+            return Core.Values(parts);
         }
 
         private static IntPtr Local(int year, int month, int day, int hour, int minute, int second)
