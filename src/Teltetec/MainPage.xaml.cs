@@ -1491,9 +1491,9 @@ namespace Teltetec
         private static int ReadMillisecsCounterFunc()
         {
             int result = System.Environment.TickCount;
-            if (result < 0) // Seems to be a bug.
+            if (result < 0) // TickCount wraps negative after about 25 days of uptime.
             {
-                result = 0;
+                result &= int.MaxValue;
             }
 
             return (result);

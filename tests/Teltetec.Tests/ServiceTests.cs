@@ -41,6 +41,15 @@ namespace Teltetec.Tests
             Directory.Delete(root, true);
         }
 
+        [Fact]
+        public void CountsTheMillisecondsThatASleepTakes()
+        {
+            int before = Core.Callback<ReadMillisecsCounterDelegate>()();
+            Core.Callback<SleepMillisecsDelegate>()(50);
+            int elapsed = Core.Callback<ReadMillisecsCounterDelegate>()() - before;
+            Assert.InRange(elapsed, 30, 5000);
+        }
+
         private sealed class Lines : TraceListener
         {
             public string Text = "";
