@@ -398,7 +398,7 @@ namespace Teltetec
         [DllImport("Teltetec.dll", CallingConvention = CallingConvention.Winapi,
                    CharSet = CharSet.Unicode)]
         public static extern void RegisterPostMessageDelegate(PostMessageDelegate callback);
-        PostMessageDelegate postMessage1Delegate;
+        PostMessageDelegate postMessageDelegate;
 
         public delegate void InstallFromAssetsDelegate(IntPtr _main_page,
                                                        IntPtr _target_path,
@@ -623,8 +623,8 @@ namespace Teltetec
             logOutputDelegate = LogOutputFunc;
             RegisterLogOutputDelegate(logOutputDelegate);
 
-            postMessage1Delegate = PostMessageFunc;
-            RegisterPostMessageDelegate(postMessage1Delegate);
+            postMessageDelegate = PostMessageFunc;
+            RegisterPostMessageDelegate(postMessageDelegate);
 
             installFromAssetsDelegate = InstallFromAssetsFunc;
             RegisterInstallFromAssetsDelegate(installFromAssetsDelegate);
