@@ -778,9 +778,9 @@ namespace Teltetec
         private static void CloseReadFunc(IntPtr handle)
         {
             FileStream filestream = (FileStream)(FromCHandle(handle).Target);
-            using (BinaryReader bw = new BinaryReader(filestream, System.Text.Encoding.UTF8, true))
+            using (BinaryReader br = new BinaryReader(filestream, System.Text.Encoding.UTF8, true))
             {
-                bw.Close();
+                br.Close();
             }
 
             FromCHandle(handle).Free();
@@ -823,11 +823,11 @@ namespace Teltetec
             byte[] bytes = new byte[bytes_to_write];
 
             GCHandle writehandle = FromCHandle(handle);
-            using (BinaryWriter br = new BinaryWriter((FileStream)(writehandle.Target), System.Text.Encoding.UTF8,
+            using (BinaryWriter bw = new BinaryWriter((FileStream)(writehandle.Target), System.Text.Encoding.UTF8,
                                                       true))
             {
                 System.Runtime.InteropServices.Marshal.Copy(buffer, bytes, 0, bytes_to_write);
-                br.Write(bytes, 0, bytes_to_write);
+                bw.Write(bytes, 0, bytes_to_write);
             }
 
             return bytes_to_write;
@@ -852,10 +852,10 @@ namespace Teltetec
             long loffset = 0;
 
             GCHandle writehandle = FromCHandle(handle);
-            using (BinaryWriter br = new BinaryWriter((FileStream)(writehandle.Target), System.Text.Encoding.UTF8,
+            using (BinaryWriter bw = new BinaryWriter((FileStream)(writehandle.Target), System.Text.Encoding.UTF8,
                                                       true))
             {
-                loffset = br.BaseStream.Position;
+                loffset = bw.BaseStream.Position;
             }
 
             return loffset;
@@ -867,9 +867,9 @@ namespace Teltetec
             FileStream filestream = (FileStream)(FromCHandle(handle).Target);
             try
             {
-                using (BinaryWriter br = new BinaryWriter((FileStream)(filestream), System.Text.Encoding.UTF8, true))
+                using (BinaryWriter bw = new BinaryWriter((FileStream)(filestream), System.Text.Encoding.UTF8, true))
                 {
-                    br.Flush();
+                    bw.Flush();
                 }
             }
             catch (ObjectDisposedException e)
@@ -902,10 +902,10 @@ namespace Teltetec
         private static void SetWriteFilePosFunc(IntPtr handle, long pos)
         {
             GCHandle writehandle = FromCHandle(handle);
-            using (BinaryWriter br = new BinaryWriter((FileStream)(writehandle.Target), System.Text.Encoding.UTF8,
+            using (BinaryWriter bw = new BinaryWriter((FileStream)(writehandle.Target), System.Text.Encoding.UTF8,
                                                       true))
             {
-                br.BaseStream.Position = pos;
+                bw.BaseStream.Position = pos;
             }
         }
 
@@ -966,16 +966,16 @@ namespace Teltetec
         private static void CreateDirectoriesEnumerationFunc(IntPtr fullpath, ref IntPtr handle)
         {
             string path = Marshal.PtrToStringUni(fullpath);
-            var tmp = new List<string>(System.IO.Directory.EnumerateDirectories(path));
-            handle = ToCHandle(tmp);
+            var directories = new List<string>(System.IO.Directory.EnumerateDirectories(path));
+            handle = ToCHandle(directories);
         }
 
         private static void CreateFilesEnumerationFunc(IntPtr fullpath, IntPtr filespec, ref IntPtr handle)
         {
             string path = Marshal.PtrToStringUni(fullpath);
             string spec = Marshal.PtrToStringUni(filespec);
-            List<string> raw = new List<string>(Directory.EnumerateFiles(path, spec));
-            handle = ToCHandle(raw);
+            List<string> files = new List<string>(Directory.EnumerateFiles(path, spec));
+            handle = ToCHandle(files);
         }
 
         private static void DeleteHandleFunc(IntPtr handle)
@@ -985,10 +985,10 @@ namespace Teltetec
 
         private static void GetNextListMemberFunc(IntPtr handle, int index, IntPtr buffer, int bufsize)
         {
-            List<string> raw = (List<string>)(FromCHandle(handle).Target);
-            if (index < raw.Count)
+            List<string> members = (List<string>)(FromCHandle(handle).Target);
+            if (index < members.Count)
             {
-                WriteOutputStr(raw[index], buffer, bufsize);
+                WriteOutputStr(members[index], buffer, bufsize);
             }
             else
             {
@@ -1792,9 +1792,9 @@ namespace Teltetec
                                                  IntPtr errbuf, int bufsize,
                                                  IntPtr continuation_routine)
         {
-            var s1 = Marshal.PtrToStringUni(origpath);
-            var s2 = Marshal.PtrToStringUni(compressed_path);
-            var ret = await ResizeJpeg(s1, s2, new_wid, new_hgt, errbuf, bufsize);
+            var inpath = Marshal.PtrToStringUni(origpath);
+            var outpath = Marshal.PtrToStringUni(compressed_path);
+            var ret = await ResizeJpeg(inpath, outpath, new_wid, new_hgt, errbuf, bufsize);
             if (ret)
             {
                 WriteOutputStr("", errbuf, bufsize);
@@ -1828,9 +1828,9 @@ namespace Teltetec
                 using (fileStream)
                 {
                     InMemoryRandomAccessStream memStream = new InMemoryRandomAccessStream();
-                    double factor_1 = ((double)req_width) / bmpDecoder.PixelWidth;
-                    double factor_2 = ((double)req_height) / bmpDecoder.PixelHeight;
-                    double factor = Math.Min(factor_1, factor_2);
+                    double width_factor = ((double)req_width) / bmpDecoder.PixelWidth;
+                    double height_factor = ((double)req_height) / bmpDecoder.PixelHeight;
+                    double factor = Math.Min(width_factor, height_factor);
                     uint new_height = (uint)Math.Floor((double)bmpDecoder.PixelHeight * factor);
                     uint new_width = (uint)Math.Floor((double)bmpDecoder.PixelWidth * factor);
                     var bmpEncoder =
@@ -1918,10 +1918,10 @@ namespace Teltetec
 
         private static int GetNextListHandleFunc(IntPtr handle, int index, ref IntPtr output_handle)
         {
-            List<IntPtr> raw = (List<IntPtr>)(FromCHandle(handle).Target);
-            if (index < raw.Count)
+            List<IntPtr> handles = (List<IntPtr>)(FromCHandle(handle).Target);
+            if (index < handles.Count)
             {
-                output_handle = raw[index];
+                output_handle = handles[index];
                 return (1);
             }
 
@@ -1957,8 +1957,8 @@ namespace Teltetec
         {
             uiSyncContext = TaskScheduler.FromCurrentSynchronizationContext();
 
-            var CoreWindow = Windows.UI.Xaml.Window.Current.CoreWindow;
-            CoreWindow.SizeChanged += mainPage_SizeChanged;
+            var coreWindow = Windows.UI.Xaml.Window.Current.CoreWindow;
+            coreWindow.SizeChanged += mainPage_SizeChanged;
 
             int desired_width = 600;
             int desired_height = 950;
@@ -2017,15 +2017,15 @@ namespace Teltetec
             speakDelegate = SpeakFunc;
             RegisterSpeakDelegate(speakDelegate);
 
-            mediaElement = new MediaPlayer();
-            mediaElement.MediaEnded += mediaElement_MediaEnded;
+            mediaPlayer = new MediaPlayer();
+            mediaPlayer.MediaEnded += mediaPlayer_MediaEnded;
             speechSynth = new SpeechSynthesizer();
         }
 
         private static void LogOutputFunc(IntPtr _str)
         {
-            string raw = Marshal.PtrToStringAnsi(_str);
-            System.Diagnostics.Debug.WriteLine(raw);
+            string line = Marshal.PtrToStringAnsi(_str);
+            System.Diagnostics.Debug.WriteLine(line);
         }
 
         private async void MainPage_Loaded(object sender, RoutedEventArgs e)
@@ -2108,7 +2108,7 @@ namespace Teltetec
             }
         }
 
-        static MediaPlayer mediaElement;
+        static MediaPlayer mediaPlayer;
         static IntPtr speechContinuationRoutine;
 
 
@@ -2125,28 +2125,28 @@ namespace Teltetec
         private static void CreateVoicesEnumerationFunc(IntPtr _required_codes, ref IntPtr handle)
         {
             string required_codes = Marshal.PtrToStringUni(_required_codes);
-            string[] separators = required_codes.Split(" ");
-            var trueVoices = Windows.Media.SpeechSynthesis.SpeechSynthesizer.AllVoices;
-            List<IntPtr> finalVoices = new List<IntPtr>();
-            for (int i = 0; i < separators.Length; i++)
+            string[] codes = required_codes.Split(" ");
+            var allVoices = Windows.Media.SpeechSynthesis.SpeechSynthesizer.AllVoices;
+            List<IntPtr> voiceLists = new List<IntPtr>();
+            for (int i = 0; i < codes.Length; i++)
             {
-                List<string> thisResult = new List<string>();
-                string lang = separators[i];
-                for (int j = 0; j < trueVoices.Count; j++)
+                List<string> voiceNames = new List<string>();
+                string lang = codes[i];
+                for (int j = 0; j < allVoices.Count; j++)
                 {
-                    var thisVoice = trueVoices[j];
+                    var thisVoice = allVoices[j];
                     if (thisVoice.Language == lang)
                     {
-                        thisResult.Add(thisVoice.DisplayName);
+                        voiceNames.Add(thisVoice.DisplayName);
                     }
                 }
 
-                var _thisResult = ToCHandle(thisResult);
-                finalVoices.Add(_thisResult);
+                var _voiceNames = ToCHandle(voiceNames);
+                voiceLists.Add(_voiceNames);
             }
 
-            var _finalVoices = ToCHandle(finalVoices);
-            handle = _finalVoices;
+            var _voiceLists = ToCHandle(voiceLists);
+            handle = _voiceLists;
         }
 
         public delegate void SpeakDelegate (IntPtr phrase, IntPtr voice_idstr, int percentage_speed,
@@ -2163,25 +2163,25 @@ namespace Teltetec
                                                                IntPtr continuation_routine)
         {
             speechContinuationRoutine = continuation_routine;
-            string ms1 = Marshal.PtrToStringUni(phrase);
+            string text = Marshal.PtrToStringUni(phrase);
             string voice_idstr_raw = Marshal.PtrToStringUni(voice_idstr);
-            string[] separators = voice_idstr_raw.Split(",");
+            string[] fields = voice_idstr_raw.Split(",");
             string display_name = "";
             string language = "";
 
-            for (int k = 0; k < separators.Length; k++)
+            for (int k = 0; k < fields.Length; k++)
             {
                 if (k == 0)
                 {
-                    display_name = separators[k];
+                    display_name = fields[k];
                 }
                 else if (k == 1)
                 {
-                    string _ = separators[k];
+                    string _ = fields[k];
                 }
                 else if (k == 2)
                 {
-                    language = separators[k];
+                    language = fields[k];
                 }
             }
 
@@ -2207,19 +2207,19 @@ namespace Teltetec
                 }
             }
 
-            var stream = await speechSynth.SynthesizeTextToStreamAsync(ms1);
+            var stream = await speechSynth.SynthesizeTextToStreamAsync(text);
             await Windows.ApplicationModel.Core.CoreApplication.MainView.CoreWindow.Dispatcher.RunAsync(
                                            Windows.UI.Core.CoreDispatcherPriority.Normal,
                                            () =>
                                            {
-                                               mediaElement.Volume = 1;
-                                               mediaElement.Source =
+                                               mediaPlayer.Volume = 1;
+                                               mediaPlayer.Source =
                                                    MediaSource.CreateFromStream(stream, stream.ContentType);
-                                               mediaElement.Play();
+                                               mediaPlayer.Play();
                                            }).AsTask();
         }
 
-        private void mediaElement_MediaEnded(MediaPlayer player, Object args)
+        private void mediaPlayer_MediaEnded(MediaPlayer player, Object args)
         {
             ContinueInUnmanaged(speechContinuationRoutine);
         }
