@@ -785,7 +785,6 @@ namespace Teltetec
 
             FromCHandle(handle).Free();
             filestream.Dispose();
-            filestream = null;
         }
 
         private static void CloseWriteFunc(IntPtr handle)
@@ -798,7 +797,6 @@ namespace Teltetec
 
             FromCHandle(handle).Free();
             filestream.Dispose();
-            filestream = null;
         }
 
         private static int ReadBytesFunc(IntPtr handle, IntPtr buffer, int bytes_to_read)
@@ -867,7 +865,7 @@ namespace Teltetec
             FileStream filestream = (FileStream)(FromCHandle(handle).Target);
             try
             {
-                using (BinaryWriter bw = new BinaryWriter((FileStream)(filestream), System.Text.Encoding.UTF8, true))
+                using (BinaryWriter bw = new BinaryWriter(filestream, System.Text.Encoding.UTF8, true))
                 {
                     bw.Flush();
                 }
@@ -1214,8 +1212,7 @@ namespace Teltetec
 
         private static void GetUtcTimeNowFunc(ref IntPtr handle)
         {
-            DateTime utcnow = new DateTime();
-            utcnow = DateTime.UtcNow;
+            DateTime utcnow = DateTime.UtcNow;
             handle = ToCHandle(utcnow);
         }
 
@@ -1304,15 +1301,13 @@ namespace Teltetec
 
         private static void CopyTimeFunc(IntPtr handle_tm, ref IntPtr copy_tm)
         {
-            DateTime copy = new DateTime();
-            copy = (DateTime)(FromCHandle(handle_tm).Target);
+            DateTime copy = (DateTime)(FromCHandle(handle_tm).Target);
             copy_tm = ToCHandle(copy);
         }
 
         private static void CopyTimeSpanFunc(IntPtr handle_span, ref IntPtr copy_span)
         {
-            TimeSpan copy = new TimeSpan();
-            copy = (TimeSpan)(FromCHandle(handle_span).Target);
+            TimeSpan copy = (TimeSpan)(FromCHandle(handle_span).Target);
             copy_span = ToCHandle(copy);
         }
 
@@ -1362,7 +1357,6 @@ namespace Teltetec
                                                 IntPtr errbuf, int bufsize)
         {
             WriteOutputStr("", errbuf, bufsize);
-            System.IO.Stream requestStream = null;
             try
             {
                 HttpWebRequest wq = (HttpWebRequest)(FromCHandle(handle).Target);
@@ -1388,7 +1382,7 @@ namespace Teltetec
                     var size = sourceReader.Read(buf, 0, len);
                     sourceReader.Close();
                     wq.ContentLength = size;
-                    using (requestStream = (wq.GetRequestStream()))
+                    using (System.IO.Stream requestStream = wq.GetRequestStream())
                     {
                         requestStream.Write(buf, 0, buf.Length);
                         requestStream.Close();
@@ -1398,10 +1392,6 @@ namespace Teltetec
             catch (WebException e)
             {
                 WriteOutputStr(e.ToString(), errbuf, bufsize);
-            }
-            finally
-            {
-                requestStream = null;
             }
         }
 
@@ -1416,7 +1406,6 @@ namespace Teltetec
             string read_path = Marshal.PtrToStringUni(pstr_path);
 
             HttpWebResponse response = null;
-            BinaryReader br = null;
             try
             {
                 HttpWebRequest wq = (HttpWebRequest)(FromCHandle(handle).Target);
@@ -1425,7 +1414,7 @@ namespace Teltetec
                 {
                     FileStream fileStream = System.IO.File.Open(read_path, FileMode.Create, FileAccess.Write,
                                                                 FileShare.None);
-                    using (br = new BinaryReader(response.GetResponseStream(), System.Text.Encoding.UTF8))
+                    using (BinaryReader br = new BinaryReader(response.GetResponseStream(), System.Text.Encoding.UTF8))
                     {
                         Byte[] data;
                         for (;;)
@@ -1462,7 +1451,6 @@ namespace Teltetec
             }
             finally
             {
-                br = null;
                 if (response != null)
                 {
                     response.Close();
@@ -1595,8 +1583,8 @@ namespace Teltetec
                     double height = main_page.webView.Height;
                     if (Double.IsNaN(width)) // See the comment for SizeChanged.
                     {
-                        width = (int)(main_page.webView.ActualWidth);
-                        height = (int)(main_page.webView.ActualHeight);
+                        width = main_page.webView.ActualWidth;
+                        height = main_page.webView.ActualHeight;
                     }
 
                     int _width = (int)width;
@@ -1616,8 +1604,8 @@ namespace Teltetec
                     double height = main_page.webView.Height;
                     if (Double.IsNaN(width)) // See the comment for SizeChanged.
                     {
-                        width = (int)(main_page.webView.ActualWidth);
-                        height = (int)(main_page.webView.ActualHeight);
+                        width = main_page.webView.ActualWidth;
+                        height = main_page.webView.ActualHeight;
                     }
 
                     int _width = (int)width;
@@ -1660,19 +1648,16 @@ namespace Teltetec
                     {
                         if (msg_content.Contains("http"))
                         {
-                            bool success =
-                                await Windows.System.Launcher.LaunchUriAsync(new Uri(msg_content));
+                            await Windows.System.Launcher.LaunchUriAsync(new Uri(msg_content));
                         }
                         else
                         {
-                            bool success2 =
-                                await Windows.System.Launcher.LaunchFileAsync(
-                                    await Windows.Storage.StorageFile.GetFileFromPathAsync(msg_content));
+                            await Windows.System.Launcher.LaunchFileAsync(
+                                await Windows.Storage.StorageFile.GetFileFromPathAsync(msg_content));
                         }
                     }
-                    catch (UriFormatException e)
+                    catch (UriFormatException)
                     {
-                        var ignore = e.Message;
                     }
                 }, default(System.Threading.CancellationToken), TaskCreationOptions.PreferFairness,
                 main_page.uiSyncContext);
@@ -1685,11 +1670,10 @@ namespace Teltetec
                 {
                     try
                     {
-                        var success = await Windows.System.Launcher.LaunchUriAsync(new Uri("ms-settings:speech"));
+                        await Windows.System.Launcher.LaunchUriAsync(new Uri("ms-settings:speech"));
                     }
-                    catch (UriFormatException e)
+                    catch (UriFormatException)
                     {
-                        var ignore = e.Message;
                     }
                 }, default(System.Threading.CancellationToken), TaskCreationOptions.PreferFairness,
                 main_page.uiSyncContext);
@@ -1812,27 +1796,25 @@ namespace Teltetec
         {
             try
             {
-                IRandomAccessStream fileStream = null;
                 var sampleFile = await StorageFile.GetFileFromPathAsync(inpath);
                 var buffer = await FileIO.ReadBufferAsync(sampleFile);
                 var fileSize = buffer.Length;
-                Stream stream = new MemoryStream(buffer.ToArray((uint)0, (int)fileSize));
-                var fileStream2 = stream.AsRandomAccessStream();
-                BitmapDecoder bmpDecoder = await BitmapDecoder.CreateAsync(fileStream2);
+                Stream stream = new MemoryStream(buffer.ToArray(0, (int)fileSize));
+                IRandomAccessStream fileStream = stream.AsRandomAccessStream();
+                BitmapDecoder bmpDecoder = await BitmapDecoder.CreateAsync(fileStream);
                 if ((bmpDecoder.PixelHeight <= req_height) && (bmpDecoder.PixelWidth <= req_width))
                 {
                     return false;
                 }
 
-                fileStream = fileStream2;
                 using (fileStream)
                 {
                     InMemoryRandomAccessStream memStream = new InMemoryRandomAccessStream();
                     double width_factor = ((double)req_width) / bmpDecoder.PixelWidth;
                     double height_factor = ((double)req_height) / bmpDecoder.PixelHeight;
                     double factor = Math.Min(width_factor, height_factor);
-                    uint new_height = (uint)Math.Floor((double)bmpDecoder.PixelHeight * factor);
-                    uint new_width = (uint)Math.Floor((double)bmpDecoder.PixelWidth * factor);
+                    uint new_height = (uint)Math.Floor(bmpDecoder.PixelHeight * factor);
+                    uint new_width = (uint)Math.Floor(bmpDecoder.PixelWidth * factor);
                     var bmpEncoder =
                         await BitmapEncoder.CreateForTranscodingAsync(memStream, bmpDecoder);
                     bmpEncoder.BitmapTransform.InterpolationMode = BitmapInterpolationMode.Linear;
@@ -1883,23 +1865,20 @@ namespace Teltetec
 
         private static int StrToIntFunc(IntPtr str)
         {
-            string s1 = Marshal.PtrToStringUni(str);
-            int i1 = Convert.ToInt32(s1);
-            return i1;
+            string text = Marshal.PtrToStringUni(str);
+            return Convert.ToInt32(text);
         }
 
         private static uint StrToUIntFunc(IntPtr str)
         {
-            string s1 = Marshal.PtrToStringUni(str);
-            uint i1 = Convert.ToUInt32(s1);
-            return i1;
+            string text = Marshal.PtrToStringUni(str);
+            return Convert.ToUInt32(text);
         }
 
         private static Double StrToDblFunc(IntPtr str)
         {
-            string s1 = Marshal.PtrToStringUni(str);
-            Double r1 = Convert.ToDouble(s1);
-            return r1;
+            string text = Marshal.PtrToStringUni(str);
+            return Convert.ToDouble(text);
         }
 
         private static void UnzipFunc(IntPtr filepath, IntPtr destpath)
@@ -1936,8 +1915,7 @@ namespace Teltetec
 
         private static GCHandle FromCHandle(IntPtr h)
         {
-            var ret = GCHandle.FromIntPtr(h);
-            return ret;
+            return GCHandle.FromIntPtr(h);
         }
 
         private static void WriteOutputStr(string msge, IntPtr destination, int destsize)
@@ -2085,8 +2063,7 @@ namespace Teltetec
 
         private void DisableTabs(MainPage main_page, int flags)
         {
-            bool state;
-            state = (flags != 0) ? true : false;
+            bool state = flags != 0;
             main_page.tabButton4.IsEnabled = state;
             main_page.tabButton3.IsEnabled = state;
             main_page.tabButton2.IsEnabled = state;
@@ -2141,12 +2118,10 @@ namespace Teltetec
                     }
                 }
 
-                var _voiceNames = ToCHandle(voiceNames);
-                voiceLists.Add(_voiceNames);
+                voiceLists.Add(ToCHandle(voiceNames));
             }
 
-            var _voiceLists = ToCHandle(voiceLists);
-            handle = _voiceLists;
+            handle = ToCHandle(voiceLists);
         }
 
         public delegate void SpeakDelegate (IntPtr phrase, IntPtr voice_idstr, int percentage_speed,
@@ -2175,21 +2150,14 @@ namespace Teltetec
                 {
                     display_name = fields[k];
                 }
-                else if (k == 1)
-                {
-                    string _ = fields[k];
-                }
                 else if (k == 2)
                 {
                     language = fields[k];
                 }
             }
 
-            var old_speed = percentage_speed * 1.0;
-            var speed = old_speed / 100.0;
-
-            var old_volume = percentage_volume * 1.0;
-            var vol = old_volume / 100.0;
+            var speed = percentage_speed / 100.0;
+            var vol = percentage_volume / 100.0;
             if (speed < .5)
             {
                 speed = .5;
