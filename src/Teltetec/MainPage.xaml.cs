@@ -1946,7 +1946,7 @@ namespace Teltetec
             ApplicationView.GetForCurrentView().TryResizeView(new Size(desired_width, desired_height));
 
             // The below makes sure resizing is allowed on a folding device. But the first attempt at it 
-            // does not seem to always reliablySelect size. We just repeat it twice.
+            // does not seem to always reliably set the size. We just repeat it twice.
             ApplicationView.GetForCurrentView().TryResizeView(new Size(desired_width, desired_height));
             // Attempt the below only after TryResizeView() above seems to have completed.
             Rect rect = Windows.UI.Xaml.Window.Current.Bounds;
